@@ -214,10 +214,11 @@ int GetWindowRect(Window w, RECT *r)
     return 1;
 }
 
+/* A minimised window is unmapped in X, yet visible in Windows' sense. */
 int IsWindowVisible(Window w)
 {
     XWindowAttributes a;
-    return D() && w && XGetWindowAttributes(dpy, w, &a) && a.map_state == IsViewable;
+    return D() && w && XGetWindowAttributes(dpy, w, &a) && (a.map_state == IsViewable || IsIconic(w));
 }
 
 static unsigned long *opacity(Window w)
