@@ -143,7 +143,7 @@ namespace LanreVo.OsHelper
         {
             var w = Wins.Front();
             if (w == null) throw new HelperError("Kein Fenster vorne.");
-            Rect screen = new Rect(0, 0, Native.GetSystemMetrics(0), Native.GetSystemMetrics(1));
+            Rect screen = new Rect(Native.GetSystemMetrics(76), Native.GetSystemMetrics(77), Native.GetSystemMetrics(78), Native.GetSystemMetrics(79));
             var sw = Stopwatch.StartNew();
 
             var axResults = new List<Element>();

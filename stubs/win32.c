@@ -5,6 +5,7 @@
 #include <X11/Xutil.h>
 #include <X11/Xatom.h>
 #include <X11/extensions/XRes.h>
+#include <X11/extensions/Xinerama.h>
 #include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -305,10 +306,14 @@ Window WindowFromPoint(POINT p)
     return w == root ? 0 : w;
 }
 
+/* 0, 1: the primary monitor, Xinerama's first screen; 76-79: the root. */
 int GetSystemMetrics(int index)
 {
+    int n;
+    XineramaScreenInfo *s;
     if (!D()) return 0;
-    return index == 0 ? DisplayWidth(dpy, DefaultScreen(dpy)) : index == 1 ? DisplayHeight(dpy, DefaultScreen(dpy)) : 0;
+    if (index < 2 && (s = XineramaQueryScreens(dpy, &n))) { n = index ? s->height : s->width; XFree(s); return n; }
+    return index % 78 == 0 ? DisplayWidth(dpy, DefaultScreen(dpy)) : index % 78 == 1 ? DisplayHeight(dpy, DefaultScreen(dpy)) : 0;
 }
 
 unsigned SendInput(unsigned n, INPUT *in, int size)

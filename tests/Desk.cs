@@ -29,9 +29,9 @@ namespace LanreVo.OsHelper.Tests
         public readonly Process Proc;
         public readonly WinInfo Win;
 
-        public XMessage(string name, int x, int y, string text = "Save changes?")
+        public XMessage(string name, int x, int y)
         {
-            Proc = Process.Start("xmessage", "-name " + name + " -geometry +" + x + "+" + y + " \"" + text + "\"");
+            Proc = Process.Start("xmessage", "-name " + name + " -geometry +" + x + "+" + y + " \"Save changes?\"");
             for (int i = 0; i < 100 && Win == null; i++, Thread.Sleep(50))
                 Win = Wins.AppWindows().Find(w => w.Title == name && w.Proc.Pid == Proc.Id);
         }
@@ -67,10 +67,10 @@ namespace LanreVo.OsHelper.Tests
             return win;
         }
 
-        // A dialog at 200,150 with a named Button, Edit and Static, and three children that Scan leaves out.
-        public static IntPtr Form()
+        // A dialog at x,150 with a named Button, Edit and Static, and three children that Scan leaves out.
+        public static IntPtr Form(int x = 200)
         {
-            IntPtr top = Window(IntPtr.Zero, "Dialog", "Formular", 200, 150, 300, 200);
+            IntPtr top = Window(IntPtr.Zero, "Dialog", "Formular", x, 150, 300, 200);
             Window(top, "Button", "Speichern", 10, 20, 80, 24);
             Window(top, "Edit", "Hallo Welt", 10, 60, 150, 22);
             Window(top, "Static", "Name:", 10, 100, 60, 16);

@@ -112,6 +112,9 @@ namespace LanreVo.OsHelper.Tests
                              new[] { button["role"], button["x"], button["y"], button["width"], button["height"], button["source"] });
                 Assert.Equal(new object[] { "text field", "Hallo Welt", 210, 210 }, new[] { edit["role"], edit["value"], edit["x"], edit["y"] });
                 Assert.Equal(new object[] { "text", 210, 250 }, new[] { text["role"], text["x"], text["y"] });
+                X.Destroy(form);
+                form = X.Form(1480);   // on the second monitor
+                Assert.Equal(3, Desk.Ask("scan")[0]["accessibilityCount"]);
             }
             finally { X.Destroy(form); }
         }
