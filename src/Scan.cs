@@ -89,7 +89,7 @@ namespace LanreVo.OsHelper
 
             string value = null;
             bool secure = false;
-            try { secure = (bool)(el.GetCachedPropertyValue(AutomationElement.IsPasswordProperty) is bool v && v); } catch { }
+            try { secure = el.GetCachedPropertyValue(AutomationElement.IsPasswordProperty) is bool v && v; } catch { }
             if (!secure)
             {
                 string v = Str(el, ValuePattern.ValueProperty);
